@@ -89,8 +89,8 @@ namespace bririvia
                             if (error == (UInt32)Win32Imports.Error.ERROR_NO_MORE_ITEMS)
                             {
                                 // Open reports failure only by throwing. Reaching the end of the
-                                // list without a match throws FileNotFoundException, and IsOpened
-                                // is left unchanged.
+                                // list without a match that opens throws FileNotFoundException.
+                                // IsOpened is left unchanged unless a match was found and refused.
                                 throw new FileNotFoundException("USB-IO Device not found.");
                             }
                             throw new System.ComponentModel.Win32Exception((int)error);
@@ -161,6 +161,14 @@ namespace bririvia
                                             // デバイスのオープン
                                             m_usbIoDeviceWrite = Win32Imports.CreateFile(sDevicePathName, (uint)Win32Imports.EFileAccess.GenericWrite, (uint)Win32Imports.EFileShare.FileShareRead | (uint)Win32Imports.EFileShare.FileShareWrite, IntPtr.Zero, (uint)Win32Imports.ECreationDisposition.OpenExisting, 0, IntPtr.Zero);
                                             m_usbIoDeviceRead  = Win32Imports.CreateFile(sDevicePathName, (uint)Win32Imports.EFileAccess.GenericRead,  (uint)Win32Imports.EFileShare.FileShareRead | (uint)Win32Imports.EFileShare.FileShareWrite, IntPtr.Zero, (uint)Win32Imports.ECreationDisposition.OpenExisting, 0, IntPtr.Zero);
+                                            if (m_usbIoDeviceWrite.IsInvalid || m_usbIoDeviceRead.IsInvalid)
+                                            {
+                                                // The device could not be opened, e.g. another process
+                                                // holds it: its handles are dropped and the next device
+                                                // is tried.
+                                                this.Close();
+                                                continue;
+                                            }
                                             this.m_devicePath = sDevicePathName;
                                             this.IsOpened = true;
                                             // Leaves the enumeration loop. The finally blocks

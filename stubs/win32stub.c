@@ -4,7 +4,8 @@
  * without Windows or the box. Not the real DLLs and not a real device.
  *
  * The present HID devices are the hardware IDs in SWITCHBOX_STUB_DEVICES, separated by ';'
- * (unset: the box alone; empty: none). Errors return FALSE (CreateFile: -1) with the Windows
+ * (unset: the box alone; empty: none). While SWITCHBOX_STUB_HELD is set, another process holds
+ * the devices and CreateFile refuses them with ERROR_SHARING_VIOLATION. Errors return FALSE (CreateFile: -1) with the Windows
  * error code in errno, which .NET hands back from Marshal.GetLastWin32Error.
  * The box is wired back on itself: its pins read what 0x21 last wrote, and its input switch is
  * what 0x01 last set.
@@ -17,6 +18,7 @@
 #include <ctype.h>
 
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_SHARING_VIOLATION 32
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
@@ -191,10 +193,10 @@ intptr_t CreateFile(const char *fileName, uint32_t access, uint32_t shareMode, v
     for (int i = 0; i < set.count; i++)
     {
         device_path(set.ids[i], path);
-        if (strcmp(path, fileName) == 0)
+        if (strcmp(path, fileName) == 0 && getenv("SWITCHBOX_STUB_HELD") == NULL)
             return open("/dev/null", O_RDWR);
     }
-    errno = ERROR_FILE_NOT_FOUND;
+    errno = getenv("SWITCHBOX_STUB_HELD") != NULL ? ERROR_SHARING_VIOLATION : ERROR_FILE_NOT_FOUND;
     return -1;
 }
 

@@ -30,6 +30,7 @@ namespace bririvia.Tests
         {
             SwitchBox.Instance.Close();
             UnsetEnv("SWITCHBOX_STUB_DEVICES");
+            UnsetEnv("SWITCHBOX_STUB_HELD");
         }
 
         [Fact]
@@ -52,6 +53,12 @@ namespace bririvia.Tests
             PlugIn(@"HID\VID_046D&PID_C52B&MI_03;HID\VID_22EA&PID_001E&MI_00");
             SwitchBox box = SwitchBox.Instance;
 
+            Assert.Throws<FileNotFoundException>(() => box.Open());
+            Assert.False(box.IsOpened);
+
+            // The box is there, but another process holds it, so CreateFile refuses it.
+            PlugIn(BoxId);
+            SetEnv("SWITCHBOX_STUB_HELD", "1", 1);
             Assert.Throws<FileNotFoundException>(() => box.Open());
             Assert.False(box.IsOpened);
         }
