@@ -159,6 +159,8 @@ namespace bririvia
                                             string sDevicePathName = Marshal.PtrToStringAuto(pDevicePathName);
 
                                             // デバイスのオープン
+                                            // Handles of an earlier Open are closed before they are replaced.
+                                            this.Close();
                                             m_usbIoDeviceWrite = Win32Imports.CreateFile(sDevicePathName, (uint)Win32Imports.EFileAccess.GenericWrite, (uint)Win32Imports.EFileShare.FileShareRead | (uint)Win32Imports.EFileShare.FileShareWrite, IntPtr.Zero, (uint)Win32Imports.ECreationDisposition.OpenExisting, 0, IntPtr.Zero);
                                             m_usbIoDeviceRead  = Win32Imports.CreateFile(sDevicePathName, (uint)Win32Imports.EFileAccess.GenericRead,  (uint)Win32Imports.EFileShare.FileShareRead | (uint)Win32Imports.EFileShare.FileShareWrite, IntPtr.Zero, (uint)Win32Imports.ECreationDisposition.OpenExisting, 0, IntPtr.Zero);
                                             if (m_usbIoDeviceWrite.IsInvalid || m_usbIoDeviceRead.IsInvalid)
