@@ -189,14 +189,19 @@ intptr_t CreateFile(const char *fileName, uint32_t access, uint32_t shareMode, v
 {
     DEVICE_SET set;
     char path[MAX_ID + 64];
+    if (getenv("SWITCHBOX_STUB_HELD") != NULL)
+    {
+        errno = ERROR_SHARING_VIOLATION;
+        return -1;
+    }
     read_devices(&set);
     for (int i = 0; i < set.count; i++)
     {
         device_path(set.ids[i], path);
-        if (strcmp(path, fileName) == 0 && getenv("SWITCHBOX_STUB_HELD") == NULL)
+        if (strcmp(path, fileName) == 0)
             return open("/dev/null", O_RDWR);
     }
-    errno = getenv("SWITCHBOX_STUB_HELD") != NULL ? ERROR_SHARING_VIOLATION : ERROR_FILE_NOT_FOUND;
+    errno = ERROR_FILE_NOT_FOUND;
     return -1;
 }
 
