@@ -5,8 +5,9 @@
  *
  * The present HID devices are the hardware IDs in SWITCHBOX_STUB_DEVICES, separated by ';'
  * (unset: the box alone; empty: none). While SWITCHBOX_STUB_HELD is set, another process holds
- * the devices and CreateFile refuses them with ERROR_SHARING_VIOLATION. Errors return FALSE (CreateFile: -1) with the Windows
- * error code in errno, which .NET hands back from Marshal.GetLastWin32Error.
+ * the devices and CreateFile refuses them with ERROR_SHARING_VIOLATION. Errors return FALSE
+ * (CreateFile: -1) with the Windows error code in errno, which .NET hands back from
+ * Marshal.GetLastWin32Error.
  * The box is wired back on itself: its pins read what 0x21 last wrote, and its input switch is
  * what 0x01 last set.
  */
