@@ -490,15 +490,15 @@ namespace bririvia
 
             // Only the low four bits of byte 2 are tested, using masks 0x08 down to 0x01. They map
             // to result bits 11 to 8, and the high nibble is ignored.
-            byte top4BitOfByte2 = usbReadBuffer[2];
-            byte port0Mask = 0x08;
+            byte port2 = usbReadBuffer[2];
+            byte port2Mask = 0x08;
             nWk = 2048;
             for (i = 0; i < 4; i++)
             {
                 // An input bit of 0 sets the result bit, so the result is the inverted input.
-                if ((top4BitOfByte2 & port0Mask) == 0)
+                if ((port2 & port2Mask) == 0)
                     nData |= nWk;
-                port0Mask = (byte)(port0Mask >> 1);
+                port2Mask = (byte)(port2Mask >> 1);
                 nWk = (ushort)(nWk >> 1);
             }
 
